@@ -13,20 +13,11 @@ static void put(const uint16_t *s)
             c = 0x10000 + ((c - 0xD800) << 10) + (s[1] - 0xDC00);
             s++;
         }
-        if (c < 0x80) {
-            fputc(c, stderr);
-        } else if (c < 0x800) {
-            fputc(0xC0 | c >> 6, stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
-        } else if (c < 0x10000) {
-            fputc(0xE0 | c >> 12, stderr);
-            fputc(0x80 | (c >> 6 & 0x3F), stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
-        } else {
-            fputc(0xF0 | c >> 18, stderr);
-            fputc(0x80 | (c >> 12 & 0x3F), stderr);
-            fputc(0x80 | (c >> 6 & 0x3F), stderr);
-            fputc(0x80 | (c & 0x3F), stderr);
+        /* n continuation bytes of six bits each, after a lead byte of n + 1 ones */
+        int n = c < 0x80 ? 0 : c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;
+        fputc(n ? (0xFF << (7 - n) & 0xFF) | c >> 6 * n : c, stderr);
+        while (n--) {
+            fputc(0x80 | (c >> 6 * n & 0x3F), stderr);
         }
     }
 }
