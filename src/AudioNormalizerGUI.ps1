@@ -28,12 +28,12 @@ $button.Add_Click({
     $dialog.Filter = 'Audio files|*.wav;*.mp3;*.flac;*.m4a;*.aac;*.ogg;*.opus;*.wma|All files|*.*'
     if ($dialog.ShowDialog($form) -ne [System.Windows.Forms.DialogResult]::OK) { return }
 
+    # Windows PowerShell turns ffmpeg's stderr into error records: 'Continue'
+    # keeps them as text instead of stopping on the first one.
+    $ErrorActionPreference = 'Continue'
     $done = 0
     foreach ($file in $dialog.FileNames) {
         $copy = Join-Path ([IO.Path]::GetDirectoryName($file)) ([IO.Path]::GetFileNameWithoutExtension($file) + '-normalized' + [IO.Path]::GetExtension($file))
-        # Windows PowerShell turns ffmpeg's stderr into error records: 'Continue'
-        # keeps them as text instead of stopping on the first one.
-        $ErrorActionPreference = 'Continue'
         try {
             $text = (& ffmpeg -hide_banner -loglevel error -y -i $file -af loudnorm -ar 48000 $copy 2>&1 | ForEach-Object { "$_" }) -join "`n"
             $code = $LASTEXITCODE
