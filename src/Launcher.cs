@@ -135,7 +135,6 @@ internal static class Launcher
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
             proc.WaitForExit();
-            proc.WaitForExit();
 
             if (proc.ExitCode != 0)
             {
